@@ -1,0 +1,7 @@
+namespace renraro.Model.Company
+{
+    public class Companies
+    {
+        public List<Company> companies { get; set; }
+    }
+}
