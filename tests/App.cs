@@ -1,4 +1,6 @@
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
+using MQTTnet;
 
 namespace renraro.Tests
 {
@@ -7,7 +9,26 @@ namespace renraro.Tests
     {
         private readonly WebApplicationFactory<Program> _factory = new();
 
+        public App()
+        {
+            _factory.CreateClient();
+            // Main connects to the broker on its own thread; give it time to subscribe.
+            Thread.Sleep(TimeSpan.FromSeconds(2));
+        }
+
         public HttpClient CreateClient() => _factory.CreateClient();
+
+        public Task<HttpResponseMessage> Post(string url, object body) => CreateClient().PostAsJsonAsync(url, body);
+
+        public static string NewName() => Guid.NewGuid().ToString("N")[..10];
+
+        public static async Task Publish(string topic, string payload)
+        {
+            using var client = new MqttClientFactory().CreateMqttClient();
+            await client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("localhost").Build());
+            await client.PublishStringAsync(topic, payload);
+            await client.DisconnectAsync();
+        }
 
         public void Dispose() => _factory.Dispose();
     }

@@ -1,0 +1,35 @@
+using System.Net;
+using System.Net.Http.Json;
+
+namespace renraro.Tests
+{
+    [Collection("app")]
+    public class MonitorTests(App app)
+    {
+        [Fact]
+        public async Task StoredReadingsAreCountedAndSummed()
+        {
+            string sensor = App.NewName();
+            string from = DateTime.Now.AddSeconds(-1).ToString("o");
+            await App.Publish("Vib_Temp_Measurements", $"{{\"sensor\":\"{sensor}\",\"temperature\":21.5}}");
+            // The first reading may create the database; the next waits until it has.
+            await Task.Delay(1000);
+            await App.Publish("Vib_Temp_Measurements", $"{{\"sensor\":\"{sensor}\",\"temperature\":\"23.5\"}}");
+            await Task.Delay(1000);
+            var form = new { databasePrefix = "Vib", topic = "Vib_Temp_Measurements", key = "sensor", dateFrom = from, dateTo = DateTime.Now.ToString("o") };
+
+            var counts = await app.Post("/api/Monitor", form);
+            Assert.Equal($"{{\"{sensor}\":2}}", await counts.Content.ReadAsStringAsync());
+
+            var stats = await (await app.Post("/api/Monitor/stats", form with { key = "temperature" })).Content.ReadFromJsonAsync<Dictionary<string, double>>();
+            Assert.Equal(new Dictionary<string, double> { ["max"] = 23.5, ["min"] = 21.5, ["avg"] = 22.5 }, stats);
+        }
+
+        [Fact]
+        public async Task MetricRequestNeedsAKey()
+        {
+            var response = await app.Post("/api/Monitor", new { databasePrefix = "Vib", topic = "Vib_Temp_Measurements" });
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        }
+    }
+}

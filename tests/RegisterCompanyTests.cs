@@ -1,0 +1,43 @@
+using System.Net;
+
+namespace renraro.Tests
+{
+    [Collection("app")]
+    public class RegisterCompanyTests(App app)
+    {
+        public static object Company(string prefix, bool withAdmin = true)
+        {
+            var admin = new { username = prefix + "-admin", password = "pw", isAdmin = true, isAriaUser = true };
+            var page = new { PageName = "Vibration", SelectedKeys = new[] { new { Key = "temperature", Value = "Temperature" } } };
+            return new
+            {
+                Name = prefix,
+                Prefix = prefix,
+                Users = new[] { admin },
+                AdminUser = withAdmin ? admin : null,
+                Configuration = new { CompanyPrefix = prefix, BrokerDetails = new[] { new { CollectionName = "Vib_Temp_Measurements", Pages = new[] { page } } } }
+            };
+        }
+
+        [Fact]
+        public async Task RegistersACompanyOnce()
+        {
+            string prefix = App.NewName();
+            var first = await app.Post("/api/RegisterCompany", Company(prefix));
+            Assert.Equal(HttpStatusCode.OK, first.StatusCode);
+            Assert.StartsWith("Company successfully added", await first.Content.ReadAsStringAsync());
+
+            var again = await app.Post("/api/RegisterCompany", Company(prefix));
+            Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+            Assert.Equal("Company already exists", await again.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task RefusesACompanyWithoutAdminUser()
+        {
+            var response = await app.Post("/api/RegisterCompany", Company(App.NewName(), withAdmin: false));
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Equal("Company must has an admin user", await response.Content.ReadAsStringAsync());
+        }
+    }
+}
