@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using MQTTnet;
 
 namespace renraro.Tests
@@ -17,6 +18,8 @@ namespace renraro.Tests
         }
 
         public HttpClient CreateClient() => _factory.CreateClient();
+
+        public WebSocketClient CreateWebSocketClient() => _factory.Server.CreateWebSocketClient();
 
         public Task<HttpResponseMessage> Post(string url, object body) => CreateClient().PostAsJsonAsync(url, body);
 

@@ -1,3 +1,8 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+
 namespace renraro.Tests
 {
     [Collection("app")]
@@ -8,6 +13,38 @@ namespace renraro.Tests
         {
             var client = app.CreateClient();
             Assert.Equal("Welcome to the IOT Middleware API", await client.GetStringAsync("/api/Index"));
+        }
+
+        [Fact]
+        public async Task LiveFeedRelaysTheCompanysReadings()
+        {
+            string prefix = App.NewName();
+            await app.Post("/api/RegisterCompany", RegisterCompanyTests.Company(prefix));
+            using var socket = await app.CreateWebSocketClient().ConnectAsync(new Uri($"ws://localhost/api/Index/ws?databasePrefix={prefix}"), CancellationToken.None);
+            await socket.SendAsync(Encoding.UTF8.GetBytes("start"), WebSocketMessageType.Text, true, CancellationToken.None);
+            Assert.Equal("WebSocket connection established", await Receive(socket));
+
+            foreach (var reading in new[] { $"{{\"sensor\":\"{prefix}\",\"n\":1}}", $"{{\"sensor\":\"{prefix}\",\"n\":2}}" })
+            {
+                await App.Publish("Vib_Temp_Measurements", reading);
+                var relayed = JsonDocument.Parse(await Receive(socket)).RootElement.GetProperty("PublishMessage");
+                Assert.Equal(reading, relayed.GetProperty("PayloadAsString").GetString());
+                await Task.Delay(500);
+            }
+
+            await socket.SendAsync(Encoding.UTF8.GetBytes("stop"), WebSocketMessageType.Text, true, CancellationToken.None);
+            var closing = await socket.ReceiveAsync(new byte[256], CancellationToken.None);
+            Assert.Equal(WebSocketMessageType.Close, closing.MessageType);
+
+            var unknown = await app.CreateClient().GetAsync($"/api/Index/ws?databasePrefix={App.NewName()}");
+            Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        }
+
+        private static async Task<string> Receive(WebSocket socket)
+        {
+            var buffer = new byte[4096];
+            var result = await socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+            return Encoding.UTF8.GetString(buffer, 0, result.Count);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace renraro.controllers
         }
 
         [HttpGet("ws")]
-        public async Task<IActionResult> WebSocketEndpoint(User user)
+        public async Task<IActionResult> WebSocketEndpoint([FromQuery] User user)
         {
             if (user == null)
             {

@@ -89,8 +89,7 @@ namespace renraro.controllers
             ObjectId configID = ObjectId.GenerateNewId();
             _config._id = configID;
 
-            string configed = JsonConvert.SerializeObject(_config);
-            Task<bool> added = _dbService.AddToCollectionAsync("Configurations", "configurations", MongoDB.Bson.BsonDocument.Parse(configed));
+            Task<bool> added = _dbService.AddToCollectionAsync("Configurations", "configurations", _config.ToBsonDocument());
 
             bool companyExist = await _dbService.AddCompanyAsync(company);
             if (!companyExist)
