@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 
 namespace renraro.Tests
 {
@@ -38,6 +39,20 @@ namespace renraro.Tests
             var response = await app.Post("/api/RegisterCompany", Company(App.NewName(), withAdmin: false));
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Equal("Company must has an admin user", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task SubToTopicGivesTheKeysOfThatTopicOnly()
+        {
+            var client = app.CreateClient();
+            string topic = App.NewName();
+            var asking = client.GetAsync($"/api/RegisterCompany/subtotopic?topic={topic}");
+            await Task.Delay(1000);
+            await App.Publish(topic, "{\"voltage\":230,\"current\":1.5}");
+            Assert.Equal(new[] { "voltage", "current" }, await (await asking).Content.ReadFromJsonAsync<string[]>());
+
+            var silent = await client.GetAsync($"/api/RegisterCompany/subtotopic?topic={App.NewName()}");
+            Assert.Equal(HttpStatusCode.NoContent, silent.StatusCode);
         }
     }
 }

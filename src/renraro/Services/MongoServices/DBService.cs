@@ -403,9 +403,9 @@ namespace renraro.Services.MongoServices
 
         public async Task<List<string>> SubscribeToNewTopic(string topic)
         {
-            await MQTTClient.SubscribeToTopic(topic);
+            bool received = await MQTTClient.SubscribeToTopic(topic);
             var keys = MQTTClient._keys;
-            if (keys == null || keys.Count == 0)
+            if (!received || keys == null || keys.Count == 0)
             {
                 return null;
             }
