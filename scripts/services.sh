@@ -5,17 +5,25 @@ set -e
 export PATH="$PATH:/usr/sbin"
 cd "$(dirname "$0")/.."
 
+listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+wait_for() {
+    for i in $(seq 100); do
+        listening "$1" && return
+        sleep 0.2
+    done
+    echo "nothing listens on port $1" >&2
+    return 1
+}
+
 if ! command -v mosquitto >/dev/null; then
     apt-get update
     apt-get install -y mosquitto mosquitto-clients
 fi
-pgrep -x mosquitto >/dev/null || mosquitto -d
+listening 1883 || mosquitto -d
+wait_for 1883
 
-if ! (exec 3<>/dev/tcp/127.0.0.1/27017) 2>/dev/null; then
+if ! listening 27017; then
     dotnet build stubs/MongoStandIn -o stubs/MongoStandIn/bin/out
     nohup dotnet stubs/MongoStandIn/bin/out/MongoStandIn.dll > stubs/MongoStandIn/bin/standin.log 2>&1 &
-    for i in $(seq 50); do
-        (exec 3<>/dev/tcp/127.0.0.1/27017) 2>/dev/null && break
-        sleep 0.2
-    done
 fi
+wait_for 27017
