@@ -31,6 +31,8 @@ public static class MQTTClient
 
     public static List<string> _keys = new List<string>();
 
+    private static bool _storeHandlerAttached;
+
     static MQTTClient()
     {
         _options = new HiveMQClientOptions
@@ -152,11 +154,14 @@ public static class MQTTClient
 
 
             }
-            // Attached on every connect; with automatic reconnect each reconnect adds another
-            // handler and each message is stored once per attached handler.
+            // Attached on the first connect only; a reconnect sends the subscriptions again and
+            // keeps the one handler, so each message is stored once.
+            if (_storeHandlerAttached) return;
+            _storeHandlerAttached = true;
             client.OnMessageReceived += async (s, e) =>
             {
                 if (e.PublishMessage == null) return;
+                try
                 {
                     if (e.PublishMessage.Payload == null)
                     {
@@ -170,8 +175,7 @@ public static class MQTTClient
 
                     string jsonPayload = e.PublishMessage.PayloadAsString;
                     // Parsing and re-serializing normalizes the payload text before BSON parsing;
-                    // non-JSON or a bare JSON value that is not an object makes BsonDocument.Parse
-                    // throw.
+                    // non-JSON or a bare JSON value that is not an object throws here.
                     object? parsedJson = JsonConvert.DeserializeObject(jsonPayload);
                     var payload = JsonConvert.SerializeObject(parsedJson);
                     var bsonDocument = BsonDocument.Parse(payload);
@@ -186,6 +190,12 @@ public static class MQTTClient
                     {
                     }
                     await _dBService.InsertMQTTToDatabase(dbName, collectionName, bsonDocument);
+                }
+                catch (Exception ex)
+                {
+                    // Nothing awaits this handler: a payload that is not a JSON object, or a failed
+                    // insert, loses this message only.
+                    Console.WriteLine("Exception: {0}", ex.Message);
                 }
             };
         }

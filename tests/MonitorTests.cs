@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 
@@ -23,6 +24,23 @@ namespace renraro.Tests
 
             var stats = await (await app.Post("/api/Monitor/stats", form with { key = "temperature" })).Content.ReadFromJsonAsync<Dictionary<string, double>>();
             Assert.Equal(new Dictionary<string, double> { ["max"] = 23.5, ["min"] = 21.5, ["avg"] = 22.5 }, stats);
+        }
+
+        [Fact]
+        public async Task ReadingsAreStoredOnceAfterBadPayloadsAndBrokerRestarts()
+        {
+            string sensor = App.NewName();
+            string from = DateTime.Now.AddSeconds(-1).ToString("o");
+            using (var restart = Process.Start("bash", "-c \"pkill -x mosquitto; while pgrep -x mosquitto; do sleep 0.1; done; PATH=$PATH:/usr/sbin mosquitto -d\""))
+                await restart.WaitForExitAsync();
+            // The program reconnects 5 s after the broker went away.
+            await Task.Delay(7000);
+            await App.Publish("Vib_Temp_Measurements", "not json");
+            await App.Publish("Vib_Temp_Measurements", $"{{\"sensor\":\"{sensor}\"}}");
+            await Task.Delay(1000);
+
+            var counts = await app.Post("/api/Monitor", new { databasePrefix = "Vib", topic = "Vib_Temp_Measurements", key = "sensor", dateFrom = from, dateTo = DateTime.Now.ToString("o") });
+            Assert.Contains($"\"{sensor}\":1", await counts.Content.ReadAsStringAsync());
         }
 
         [Fact]
