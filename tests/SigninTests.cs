@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using renraro.Services.MongoServices;
 
 namespace renraro.Tests
 {
@@ -29,6 +30,8 @@ namespace renraro.Tests
             var user = await (await app.Post("/api/Signin", new { Username = name, Password = "pw" })).Content.ReadFromJsonAsync<Dictionary<string, object>>();
             Assert.Equal(name, user!["username"].ToString());
             Assert.Equal("3", user["accessLevel"].ToString());
+            Assert.Null(user["password"]);
+            Assert.NotEqual("pw", (await new DBService().GetDocument("User", "users", "username", name)).Single().password);
 
             var wrong = await app.Post("/api/Signin", new { Username = name, Password = "nope" });
             Assert.Equal(HttpStatusCode.NotFound, wrong.StatusCode);

@@ -1,6 +1,7 @@
 using renraro.Model.Company;
 using renraro.Services.MongoServices;
 using HiveMQtt.MQTT5.Types;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using MongoDB.Bson;
 using Newtonsoft.Json;
@@ -27,6 +28,7 @@ namespace renraro.controllers
                 {
                     return NotFound("Wrong username or password");
                 }
+                tempUser.password = null;
                 this.HttpContext.Response.Headers.Append("Access-Control-Allow-Origin", "*");
                 return Ok(tempUser);
             }
@@ -47,7 +49,9 @@ namespace renraro.controllers
                 return BadRequest("User must have password.");
             if (!await _dbService.isUsernameTaken(newuser.username))
             {
+                newuser.password = new PasswordHasher<User>().HashPassword(newuser, newuser.password);
                 await _dbService.AddToCollectionAsync("User", "users", newuser.ToBsonDocument());
+                newuser.password = null;
                 return Ok(newuser);
             }
             return BadRequest("User already exists");

@@ -1,4 +1,5 @@
 using renraro.Model.Company;
+using Microsoft.AspNetCore.Identity;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Company = renraro.Model.Company.Company;
@@ -227,10 +228,13 @@ namespace renraro.Services.MongoServices
         {
             var database = client.GetDatabase("User");
             var collection = database.GetCollection<Model.Company.User>("users");
-            var filter = Builders<Model.Company.User>.Filter.Eq("Username", username) &
-                         Builders<Model.Company.User>.Filter.Eq("Password", passwor);
+            var filter = Builders<Model.Company.User>.Filter.Eq("username", username);
 
             var user = await collection.Find(filter).FirstOrDefaultAsync();
+            if (user == null || passwor == null || new PasswordHasher<Model.Company.User>().VerifyHashedPassword(user, user.password, passwor) == PasswordVerificationResult.Failed)
+            {
+                return null;
+            }
             return user;
         }
 
@@ -238,12 +242,12 @@ namespace renraro.Services.MongoServices
         {
             var database = client.GetDatabase("User");
             var collection = database.GetCollection<Model.Company.User>("users");
-            var filter = Builders<Model.Company.User>.Filter.Eq("username", user.Username) &
-                         Builders<Model.Company.User>.Filter.Eq("password", user.Password);
+            var filter = Builders<Model.Company.User>.Filter.Eq("username", user.Username);
 
             var _user = await collection.Find(filter).FirstOrDefaultAsync();
 
-            if (_user == null)
+            // adduser stores a salted hash of the password, so the password is checked against it.
+            if (_user == null || user.Password == null || new PasswordHasher<Model.Company.User>().VerifyHashedPassword(_user, _user.password, user.Password) == PasswordVerificationResult.Failed)
             {
                 return null;
             }
