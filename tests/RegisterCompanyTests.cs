@@ -1,5 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
+using MongoDB.Driver;
+using renraro.Model.Company;
+using renraro.Services.MongoServices;
 
 namespace renraro.Tests
 {
@@ -26,7 +29,10 @@ namespace renraro.Tests
             string prefix = App.NewName();
             var first = await app.Post("/api/RegisterCompany", Company(prefix));
             Assert.Equal(HttpStatusCode.OK, first.StatusCode);
-            Assert.StartsWith("Company successfully added", await first.Content.ReadAsStringAsync());
+            string added = await first.Content.ReadAsStringAsync();
+            Assert.StartsWith("Company successfully added", added);
+            var company = new DBService().GetDBClient().GetDatabase("Companies").GetCollection<Company>("companies").Find(c => c.Name == prefix).Single();
+            Assert.EndsWith(company.ConfigurationID.ToString()!, added);
 
             var again = await app.Post("/api/RegisterCompany", Company(prefix));
             Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);

@@ -37,6 +37,10 @@ namespace renraro.controllers
             {
                 return BadRequest("Company must has configuration");
             }
+            if (companyForm.Configuration.BrokerDetails == null || companyForm.Configuration.BrokerDetails.Count == 0)
+            {
+                return BadRequest("Configuration must has atleast 1 broker");
+            }
             if (companyForm.AdminUser == null)
             {
                 return BadRequest("Company must has an admin user");
@@ -86,7 +90,7 @@ namespace renraro.controllers
             if (_dbService.IsClientExist(companyForm.Name))
                 return BadRequest("Company already exists");
 
-            ObjectId configID = ObjectId.GenerateNewId();
+            ObjectId configID = companyForm.Configuration._id;
             _config._id = configID;
 
             Task<bool> added = _dbService.AddToCollectionAsync("Configurations", "configurations", _config.ToBsonDocument());
