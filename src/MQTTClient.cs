@@ -59,6 +59,7 @@ public static class MQTTClient
         var startTime = DateTime.Now;
         bool timeout = false;
         bool recieced = false;
+        EventHandler<OnMessageReceivedEventArgs>? handler = null;
 
         /// <summary>
         /// Subscribes to an MQTT topic and waits for a message. If no message is received within 10 seconds,
@@ -73,9 +74,9 @@ public static class MQTTClient
         try
         {
             await client.SubscribeAsync(topic);
-            // The handler is added on every call and stays attached, so each later message on this
-            // topic runs it again and may overwrite the stored keys.
-            client.OnMessageReceived += (s, e) =>
+            // The handler is added on every call and removed after the first message on this topic,
+            // or when the call gives up, so it cannot overwrite a later call's keys.
+            handler = (s, e) =>
             {
                 // Only messages on the requested topic count; other subscribed feeds also reach
                 // this handler.
@@ -99,9 +100,10 @@ public static class MQTTClient
                             Console.WriteLine("No keys found in the payload.");
                             _messageReceivedTcs.TrySetResult(false);
                         }
-                        client.OnMessageReceived -= null;
+                        client.OnMessageReceived -= handler;
                 }
             };
+            client.OnMessageReceived += handler;
 
             // Busy-waits on the flag set by the handler, checking elapsed wall-clock time; after
             // 10 seconds without a message it returns false without awaiting the completion
@@ -112,7 +114,11 @@ public static class MQTTClient
                 {
                     timeout = true;
                 }
-                if(timeout) return false;
+                if(timeout)
+                {
+                    client.OnMessageReceived -= handler;
+                    return false;
+                }
             }
             // Reached only after the handler ran, so the task is already complete and holds true
             // or false.
@@ -121,7 +127,7 @@ public static class MQTTClient
         catch (Exception ex)
         {
             Console.WriteLine("Exception: {0}", ex.Message);
-            client.OnMessageReceived -= null;
+            client.OnMessageReceived -= handler;
             return false;
         }
     }

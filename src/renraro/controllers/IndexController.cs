@@ -84,6 +84,7 @@ namespace renraro.controllers
         private async Task HandleWebSocketConnection(WebSocket webSocket, List<string> topics)
         {
             var buffer = new byte[1024 * 4];
+            EventHandler<OnMessageReceivedEventArgs>? relay = null;
 
             try
             {
@@ -101,7 +102,7 @@ namespace renraro.controllers
                     if (initMessage == "start")
                     {
                         await webSocket.SendAsync(new ArraySegment<byte>(initSendMessageBytes, 0, initSendMessageBytes.Length), WebSocketMessageType.Text, true, CancellationToken.None);
-                        MQTTClient.client.OnMessageReceived += async (sender, mqttMessage) =>
+                        relay = async (sender, mqttMessage) =>
                         {
                             if (webSocket.State == WebSocketState.Open)
                             {
@@ -115,6 +116,7 @@ namespace renraro.controllers
 
                             }
                         };
+                        MQTTClient.client.OnMessageReceived += relay;
 
                         while (webSocket.State == WebSocketState.Open)
                         {
@@ -143,6 +145,11 @@ namespace renraro.controllers
             {
                 Console.WriteLine("Exception: " + e.Message);
                 await webSocket.CloseAsync(WebSocketCloseStatus.InternalServerError, "Internal server error", CancellationToken.None);
+            }
+            finally
+            {
+                // The shared MQTT client outlives this socket.
+                MQTTClient.client.OnMessageReceived -= relay;
             }
         }
     }
