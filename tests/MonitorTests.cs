@@ -21,6 +21,8 @@ namespace renraro.Tests
 
             var counts = await app.Post("/api/Monitor", form);
             Assert.Equal($"{{\"{sensor}\":2}}", await counts.Content.ReadAsStringAsync());
+            var byValue = await app.Post("/api/Monitor", form with { key = "temperature" });
+            Assert.Equal(new Dictionary<string, int> { ["21.5"] = 1, ["23.5"] = 1 }, await byValue.Content.ReadFromJsonAsync<Dictionary<string, int>>());
 
             var stats = await (await app.Post("/api/Monitor/stats", form with { key = "temperature" })).Content.ReadFromJsonAsync<Dictionary<string, double>>();
             Assert.Equal(new Dictionary<string, double> { ["max"] = 23.5, ["min"] = 21.5, ["avg"] = 22.5 }, stats);

@@ -164,7 +164,7 @@ namespace renraro.Services.MongoServices
             var database = client.GetDatabase(dbName);
             var collection = database.GetCollection<BsonDocument>(collectionName);
             var filterBuilder = Builders<BsonDocument>.Filter;
-            var filter = filterBuilder.Gte(fieldName, dateFrom) & filterBuilder.Lte(fieldName, dateTo);
+            var filter = filterBuilder.Gte(fieldName, DateTime.Parse(dateFrom)) & filterBuilder.Lte(fieldName, DateTime.Parse(dateTo));
             var documents = await collection.Find(filter).ToListAsync();
 
             if (documents == null || documents.Count == 0)
@@ -315,7 +315,8 @@ namespace renraro.Services.MongoServices
             };
 
                 var results = await collection.Aggregate<BsonDocument>(pipeline).ToListAsync();
-                var resultDict = results.ToDictionary(doc => doc["value"].AsString, doc => doc["count"].AsInt32);
+                // Readings without the key group under null and are left out, so a wrong key gives no counts.
+                var resultDict = results.Where(doc => !doc["value"].IsBsonNull).ToDictionary(doc => doc["value"].ToString(), doc => doc["count"].AsInt32);
                 return resultDict;
             }
             catch (Exception e)
