@@ -68,11 +68,12 @@ namespace renraro.controllers
             }
             if (this.HttpContext.WebSockets.IsWebSocketRequest)
             {
+                this.HttpContext.Response.Headers.Append("Access-Control-Allow-Origin", "*");
                 using (WebSocket webSocket = await this.HttpContext.WebSockets.AcceptWebSocketAsync())
                     await HandleWebSocketConnection(webSocket, topics);
 
-                this.HttpContext.Response.Headers.Append("Access-Control-Allow-Origin", "*");
-                return Ok("WebSocket connection started");
+                // The upgrade started the response, so the header goes before it and no result is written after it.
+                return new EmptyResult();
             }
             else
             {
