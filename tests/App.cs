@@ -1,25 +1,32 @@
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using MQTTnet;
 
 namespace renraro.Tests
 {
-    // One program for all tests: Main runs once, so the shared MQTT client connects once.
+    // One program for all tests, on Kestrel as it is started: Main runs once, so the shared MQTT
+    // client connects once.
     public class App : IDisposable
     {
         private readonly WebApplicationFactory<Program> _factory = new();
 
         public App()
         {
-            _factory.CreateClient();
+            _factory.UseKestrel(0);
+            _factory.StartServer();
             // Main connects to the broker on its own thread; give it time to subscribe.
             Thread.Sleep(TimeSpan.FromSeconds(2));
         }
 
         public HttpClient CreateClient() => _factory.CreateClient();
 
-        public WebSocketClient CreateWebSocketClient() => _factory.Server.CreateWebSocketClient();
+        public async Task<WebSocket> ConnectWebSocket(string path)
+        {
+            var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new UriBuilder(new Uri(CreateClient().BaseAddress!, path)) { Scheme = "ws" }.Uri, CancellationToken.None);
+            return socket;
+        }
 
         public Task<HttpResponseMessage> Post(string url, object body) => CreateClient().PostAsJsonAsync(url, body);
 

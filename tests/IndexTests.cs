@@ -20,7 +20,7 @@ namespace renraro.Tests
         {
             string prefix = App.NewName();
             await app.Post("/api/RegisterCompany", RegisterCompanyTests.Company(prefix));
-            using var socket = await app.CreateWebSocketClient().ConnectAsync(new Uri($"ws://localhost/api/Index/ws?databasePrefix={prefix}"), CancellationToken.None);
+            using var socket = await app.ConnectWebSocket($"/api/Index/ws?databasePrefix={prefix}");
             await socket.SendAsync(Encoding.UTF8.GetBytes("start"), WebSocketMessageType.Text, true, CancellationToken.None);
             Assert.Equal("WebSocket connection established", await Receive(socket));
 
@@ -38,6 +38,24 @@ namespace renraro.Tests
 
             var unknown = await app.CreateClient().GetAsync($"/api/Index/ws?databasePrefix={App.NewName()}");
             Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        }
+
+        [Fact]
+        public async Task LiveFeedOutlivesAClientThatDropsMidBurst()
+        {
+            string prefix = App.NewName();
+            await app.Post("/api/RegisterCompany", RegisterCompanyTests.Company(prefix));
+            var socket = await app.ConnectWebSocket($"/api/Index/ws?databasePrefix={prefix}");
+            await socket.SendAsync(Encoding.UTF8.GetBytes("start"), WebSocketMessageType.Text, true, CancellationToken.None);
+            await Receive(socket);
+
+            // Readings that the client does not read wait on the socket until it goes away.
+            string pad = new('x', 200000);
+            await Task.WhenAll(Enumerable.Range(0, 150).Select(i => App.Publish("Vib_Temp_Measurements", $"{{\"pad\":\"{pad}\"}}")));
+            await Task.Delay(1000);
+            socket.Abort();
+            await Task.Delay(1000);
+            Assert.Equal("Welcome to the IOT Middleware API", await app.CreateClient().GetStringAsync("/api/Index"));
         }
 
         private static async Task<string> Receive(WebSocket socket)

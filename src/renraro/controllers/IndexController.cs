@@ -111,8 +111,17 @@ namespace renraro.controllers
                                 byte[] mqttResponseBytes = System.Text.Encoding.UTF8.GetBytes(mqttResponse);
                                 if (topics.Contains(mqttMessage.PublishMessage.Topic))
                                 {
-                                    await webSocket.SendAsync(new ArraySegment<byte>(mqttResponseBytes, 0, mqttResponseBytes.Length), WebSocketMessageType.Text, true, CancellationToken.None);
-                                    Console.WriteLine("Sent MQTT message to WebSocket client");
+                                    try
+                                    {
+                                        await webSocket.SendAsync(new ArraySegment<byte>(mqttResponseBytes, 0, mqttResponseBytes.Length), WebSocketMessageType.Text, true, CancellationToken.None);
+                                        Console.WriteLine("Sent MQTT message to WebSocket client");
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        // Sends on one socket wait their turn; those still waiting when the
+                                        // client goes away fail, and nothing awaits this handler.
+                                        Console.WriteLine("Exception: " + e.Message);
+                                    }
                                 }
 
                             }
