@@ -15,9 +15,10 @@ wait_for() {
     return 1
 }
 
-if ! command -v mosquitto >/dev/null; then
+# The tests restart the broker with pkill, from procps.
+if ! command -v mosquitto >/dev/null || ! command -v pkill >/dev/null; then
     apt-get update
-    apt-get install -y mosquitto mosquitto-clients
+    apt-get install -y mosquitto mosquitto-clients procps
 fi
 listening 1883 || mosquitto -d
 wait_for 1883
