@@ -58,7 +58,7 @@ public static class MQTTClient
 
         var startTime = DateTime.Now;
         bool timeout = false;
-        bool recieced = false;
+        bool received = false;
         EventHandler<OnMessageReceivedEventArgs>? handler = null;
 
         /// <summary>
@@ -92,7 +92,7 @@ public static class MQTTClient
                         if (keys != null && keys.Any())
                         {
                             _keys = keys;
-                            recieced = true;
+                            received = true;
                             _messageReceivedTcs.TrySetResult(true);
                         }
                         else
@@ -108,7 +108,7 @@ public static class MQTTClient
             // Busy-waits on the flag set by the handler, checking elapsed wall-clock time; after
             // 10 seconds without a message it returns false without awaiting the completion
             // source.
-            while (!recieced && !timeout)
+            while (!received && !timeout)
             {
                 if (DateTime.Now - startTime > TimeSpan.FromSeconds(10))
                 {

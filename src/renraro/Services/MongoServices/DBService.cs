@@ -224,14 +224,14 @@ namespace renraro.Services.MongoServices
             return user;
         }
 
-        public async Task<Model.Company.User> GetUserAsync(string username, string passwor)
+        public async Task<Model.Company.User> GetUserAsync(string username, string password)
         {
             var database = client.GetDatabase("User");
             var collection = database.GetCollection<Model.Company.User>("users");
             var filter = Builders<Model.Company.User>.Filter.Eq("username", username);
 
             var user = await collection.Find(filter).FirstOrDefaultAsync();
-            if (user == null || passwor == null || new PasswordHasher<Model.Company.User>().VerifyHashedPassword(user, user.password, passwor) == PasswordVerificationResult.Failed)
+            if (user == null || password == null || new PasswordHasher<Model.Company.User>().VerifyHashedPassword(user, user.password, password) == PasswordVerificationResult.Failed)
             {
                 return null;
             }
@@ -395,8 +395,8 @@ namespace renraro.Services.MongoServices
 
         public async Task InsertMQTTToDatabase(string databasePrefix, string topic, BsonDocument doc)
         {
-            var datababase = client.GetDatabase(databasePrefix);
-            var collection = datababase.GetCollection<BsonDocument>(topic);
+            var database = client.GetDatabase(databasePrefix);
+            var collection = database.GetCollection<BsonDocument>(topic);
             doc.Add("timestamp", DateTime.Now.ToUniversalTime());
 
             if (!IsDatabaseExist(databasePrefix))

@@ -17,7 +17,7 @@ namespace renraro.Services.MongoServices
         Task<bool> AddCompanyAsync(Company company);
         Task<bool> UpdateCompanyUsersAsync(ObjectId? configId, Company company);
         Task<User> GetUserAsync(string _id);
-        Task<User> GetUserAsync(string username, string passwor);
+        Task<User> GetUserAsync(string username, string password);
         Task<List<BsonDocument>> GetDatabasesAsync();
         MongoClient GetDBClient();
         Task<List<BsonDocument>> GetAllDocuments(User user, string dbName, string collectionName);
