@@ -214,7 +214,7 @@ public static class MQTTClient
             // Registered before connecting so the subscriptions run on the first successful
             // connection.
             client.AfterConnect += AfterConnectHandler;
-            ConnectResult result = await client.ConnectAsync().ConfigureAwait(true);
+            await client.ConnectAsync().ConfigureAwait(true);
         }
         catch (System.Exception ex)
         {

@@ -43,7 +43,6 @@ namespace renraro.controllers
             IMongoDatabase database = client.GetDatabase("Configurations");
             IMongoCollection<CompanyConfig> collection = database.GetCollection<CompanyConfig>("configurations");
 
-            var filter = Builders<CompanyConfig>.Filter.Eq("DatabasePrefix", databasePrefix);
             CompanyConfig configRecord = collection.Find(c => c.CompanyPrefix == databasePrefix).FirstOrDefault();
             if (configRecord == null)
             {
