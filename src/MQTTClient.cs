@@ -50,6 +50,16 @@ public static class MQTTClient
         _dBService = new DBService();
     }
 
+    /// <summary>
+    /// Subscribes to an MQTT topic and waits for a message. If no message is received within 10 seconds,
+    /// the method times out and returns false. Each topic is expected to have a JSON payload, and the keys 
+    /// of this JSON payload are extracted and stored for further processing.
+    /// </summary>
+    /// <param name="topic">The MQTT topic to subscribe to and wait for a message on.</param>
+    /// <returns>
+    /// Returns true if a message is successfully received and processed within 10 seconds.
+    /// Returns false if no message is received within the timeout period or if other issues arise.
+    /// </returns>
     public static async Task<bool> SubscribeToTopic(string topic)
     {
         // A fresh completion source per call, so a result set by an earlier call cannot complete
@@ -61,16 +71,6 @@ public static class MQTTClient
         bool received = false;
         EventHandler<OnMessageReceivedEventArgs>? handler = null;
 
-        /// <summary>
-        /// Subscribes to an MQTT topic and waits for a message. If no message is received within 10 seconds,
-        /// the method times out and returns false. Each topic is expected to have a JSON payload, and the keys 
-        /// of this JSON payload are extracted and stored for further processing.
-        /// </summary>
-        /// <param name="topic">The MQTT topic to subscribe to and wait for a message on.</param>
-        /// <returns>
-        /// Returns true if a message is successfully received and processed within 10 seconds.
-        /// Returns false if no message is received within the timeout period or if other issues arise.
-        /// </returns>
         try
         {
             await client.SubscribeAsync(topic);
